@@ -230,18 +230,18 @@ public partial class MainWindow : Window
             // engine does not report them.
             var pilotInput = new PilotInput(
                 Running: _live.IsRunning,
-                MfgEnabled: _cfg.FlowMfg,
+                Mfg: _cfg.FlowMfg,
                 Multiplier: _cfg.FlowMultiplier,
                 Passes: _cfg.Passes,
                 LowLatency: _cfg.LowLatency,
-                AvgLatencyMs: latencyAvgForAuto,
-                LiveFps: live,
+                LatencyMs: latencyAvgForAuto,
+                InputFps: live,
                 DisplayFps: display,
                 GpuUtil: gpuUtilForAuto,
-                SinceMfgOnSec: (now - _mfgOnAt).TotalSeconds,
+                SecondsSinceMfgOn: (now - _mfgOnAt).TotalSeconds,
                 RefreshHz: _detectedRefreshHz,
-                CapApplied: _smartCap.AppliedCap,
-                IsMonitorSource: CurrentSourceOption() is { Kind: "monitor" });
+                AutoCap: _smartCap.AppliedCap,
+                SourceIsDisplay: CurrentSourceOption() is { Kind: "monitor" });
             UpdatePilot(FlowPilot.Evaluate(pilotInput));
 
             // The automatic cap does not step while frame generation is being turned off.
@@ -250,14 +250,13 @@ public partial class MainWindow : Window
                 _smartCap.RefreshHz = _detectedRefreshHz;
                 var capInput = new CapInput(
                     Running: _live.IsRunning,
-                    MfgEnabled: _cfg.FlowMfg,
+                    Mfg: _cfg.FlowMfg,
                     Multiplier: _cfg.FlowMultiplier,
-                    LiveFps: live,
-                    AvgLatencyMs: latencyAvgForAuto,
-                    SinceMfgOnSec: (now - _mfgOnAt).TotalSeconds,
-                    SinceRuntimeUpSec: Math.Min((now - _mfgOnAt).TotalSeconds, (now - _runtimeUpAt).TotalSeconds),
-                    CurrentLimit: _cfg.FrameLimit,
-                    Dlss5Enabled: _cfg.Dlss5);
+                    InputFps: live,
+                    LatencyMs: latencyAvgForAuto,
+                    SecondsSinceMfgOn: Math.Min((now - _mfgOnAt).TotalSeconds, (now - _runtimeUpAt).TotalSeconds),
+                    CurrentCap: _cfg.FrameLimit,
+                    NetworkOn: _cfg.Dlss5);
                 var target = _smartCap.Step(now, capInput);
                 if (target is int t) SetFrameLimit(t);
             }

@@ -1,6 +1,5 @@
 using System;
 using System.Text.Json;
-using LiveFlow.Materialize;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
@@ -8,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
-using LiveFlow.Interop;
 using LiveFlow.Models;
 using LiveFlow.Services;
 

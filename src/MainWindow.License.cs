@@ -130,13 +130,12 @@ public partial class MainWindow : Window
                 if (_live.IsRunning)
                 {
                     _live.UpdateGovernor(_cfg, _detectedRefreshHz);
-                    // The result is not awaited. triggerPilotRebind is false, so only the settings
-                    // are reapplied.
-                    _ = _live.ApplyAsync(_cfg, triggerPilotRebind: false);
+                    // The result is not awaited. skipUnchanged is false, so every setting is
+                    // reapplied.
+                    _ = _live.ApplyAsync(_cfg, skipUnchanged: false);
                 }
-                // Lite is turned off before FPS mode. manual: false marks both as automatic
-                // changes.
-                if (downgradeNeeded) FpsSwitchAsync(async () => { if (_cfg.FpsLite) await SetFpsLiteAsync(manual: false); await SetFpsModeAsync(manual: false); });
+                // Lite is turned off before FPS mode; on: false switches both off.
+                if (downgradeNeeded) FpsSwitchAsync(async () => { if (_cfg.FpsLite) await SetFpsLiteAsync(on: false); await SetFpsModeAsync(on: false); });
             }
 
             if (!firstApply)

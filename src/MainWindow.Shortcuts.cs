@@ -12,8 +12,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Microsoft.Win32;
 using LiveFlow;
-using LiveFlow.Interop;
-using LiveFlow.Materialize;
 using LiveFlow.Models;
 using LiveFlow.Services;
 namespace LiveFlow;
