@@ -80,6 +80,8 @@ public partial class MainWindow : Window
         _globalHotkeys.DeletePressed += () => Dispatcher.UIThread.Post(OnGlobalOverlayKey);
         _globalHotkeys.MultUpPressed += () => Dispatcher.UIThread.Post(() => OnMultiplierKey(+1));
         _globalHotkeys.MultDownPressed += () => Dispatcher.UIThread.Post(() => OnMultiplierKey(-1));
+        // Tunnelling, so the ScrollViewer does not take the End key for itself first.
+        AddHandler(KeyDownEvent, Window_KeyDown, RoutingStrategies.Tunnel);
         Activated += (_, _) => _managerActive = true;
         Deactivated += (_, _) => _managerActive = false;
         // The thumb handles the pointer itself, so the handlers must see handled events too.

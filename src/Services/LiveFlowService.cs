@@ -240,11 +240,11 @@ public sealed class LiveFlowService : IDisposable
         try
         {
             // The runtime gets five seconds to quit on its own before the whole process tree is
-            // killed.
+            // killed; the kill is waited for, so a restart never finds the old process running.
             await ActionAsync("quit");
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             try { await proc.WaitForExitAsync(cts.Token); }
-            catch (OperationCanceledException) { proc.Kill(true); }
+            catch (OperationCanceledException) { proc.Kill(true); await proc.WaitForExitAsync(); }
         }
         catch
         {

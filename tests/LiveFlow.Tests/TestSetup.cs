@@ -64,7 +64,7 @@ public static class TestSetup
         var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (DateTime.UtcNow < end)
         {
-            Dispatcher.UIThread.RunJobs();
+            if (Dispatcher.UIThread.CheckAccess()) Dispatcher.UIThread.RunJobs();
             if (condition()) return true;
             await Task.Delay(50);
         }
