@@ -86,8 +86,9 @@ public sealed class GlobalHotkeyService : IDisposable
     public void Dispose()
     {
         // Cancelling only signals the loop; Dispose does not wait for the thread, so one last
-        // event may still fire after it returns.
-        try { _cts?.Cancel(); _cts?.Dispose(); } catch { /* noop */ }
+        // event may still fire after it returns. The source is not disposed: the polling thread
+        // may still be about to wait on its handle, which would then throw and end the process.
+        try { _cts?.Cancel(); } catch { /* noop */ }
         _cts = null;
     }
 }
