@@ -7,7 +7,7 @@ using Avalonia.Threading;
 namespace LiveFlow;
 
 /// <summary>Small borderless topmost toast that shows a switch and hides itself after about 1.5 s.</summary>
-public sealed class DlssToastWindow : Window
+public sealed class DlssToastWindow : HudWindow
 {
     private readonly TextBlock _title = new() { FontSize = 12, Foreground = new SolidColorBrush(Color.Parse("#CBD5E1")), HorizontalAlignment = HorizontalAlignment.Center };
     private readonly TextBlock _state = new() { FontSize = 22, FontWeight = FontWeight.Bold, HorizontalAlignment = HorizontalAlignment.Center };
@@ -15,12 +15,6 @@ public sealed class DlssToastWindow : Window
 
     public DlssToastWindow()
     {
-        SystemDecorations = SystemDecorations.None;
-        Topmost = true;
-        ShowActivated = false;
-        ShowInTaskbar = false;
-        CanResize = false;
-        SizeToContent = SizeToContent.WidthAndHeight;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Background = new SolidColorBrush(Color.Parse("#D0101418"));
         Content = new StackPanel { Margin = new Thickness(22, 12), Children = { _title, _state } };
@@ -44,7 +38,6 @@ public sealed class DlssToastWindow : Window
     public void EnsureOnTop()
     {
         if (!IsVisible) return;
-        Topmost = false;
-        Topmost = true;
+        RaiseToTop();
     }
 }

@@ -5,19 +5,13 @@ using Avalonia.Media;
 namespace LiveFlow;
 
 /// <summary>Small borderless, topmost, non-activating FPS counter shown above the game.</summary>
-public sealed class FpsOverlayWindow : Window
+public sealed class FpsOverlayWindow : HudWindow
 {
     private readonly TextBlock _fps = new() { FontSize = 18, FontWeight = FontWeight.Bold, Foreground = Brushes.White };
     private readonly TextBlock _perf = new() { FontSize = 10, Foreground = new SolidColorBrush(Color.Parse("#CBD5E1")) };
 
     public FpsOverlayWindow()
     {
-        SystemDecorations = SystemDecorations.None;
-        Topmost = true;
-        ShowActivated = false;
-        ShowInTaskbar = false;
-        CanResize = false;
-        SizeToContent = SizeToContent.WidthAndHeight;
         WindowStartupLocation = WindowStartupLocation.Manual;
         Position = new PixelPoint(16, 16);
         Background = new SolidColorBrush(Color.Parse("#B0000000"));
@@ -33,9 +27,5 @@ public sealed class FpsOverlayWindow : Window
     }
 
     /// <summary>Re-asserts topmost after another window took the top.</summary>
-    public void EnsureVisibleAboveGame()
-    {
-        Topmost = false;
-        Topmost = true;
-    }
+    public void EnsureVisibleAboveGame() => RaiseToTop();
 }

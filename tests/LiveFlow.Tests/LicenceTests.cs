@@ -91,8 +91,10 @@ public class LicenceTests
         }
         finally
         {
-            if (saved is null) File.Delete(LicenceFile); else File.WriteAllText(LicenceFile, saved);
+            // Load keeps the last read key when the file is gone, so an empty one is read first.
+            File.WriteAllText(LicenceFile, saved ?? "{}");
             LicenseService.Load();
+            if (saved is null) File.Delete(LicenceFile);
         }
     }
 }
