@@ -60,6 +60,7 @@ public class JobTests
         s.W.KeyPress(Key.End, RawInputModifiers.None, PhysicalKey.End, null);
         Assert.True(await s.EngineReports("nr", v => v.ValueKind == JsonValueKind.True));
         Assert.True(await Until(() => status.Any(t => t.StartsWith("DLSS 5 End: On confirmed"))));
+        await Task.Delay(300); // closing disposes the gate the switch still releases
         await s.Close();
     }
 
