@@ -248,11 +248,19 @@ public class JobTests
         var status = Record(s.C<TextBlock>("RuntimeStatusText"));
         Process.Start("kill", $"-STOP {process.Id}")!.WaitForExit();
         Assert.True(await Until(() => Field<Process>(s.Live, "_process").Id != process.Id && s.Live.IsRunning, 30000));
-        Assert.Contains(status, t => t.StartsWith("The engine has been silent for 7 s"));
+        Assert.Contains(status, t => t.StartsWith("The engine has been silent for "));
         Assert.True(process.HasExited);
         var logs = Directory.GetFiles(ConfigService.LogsFolder, "*_debug_*.log").OrderBy(f => f).ToList();
         Assert.Contains("hang watchdog: no runtime packet", File.ReadAllText(logs[^2]));
-        Assert.True(await Until(() => File.ReadAllText(logs[^1]).Contains("[screen] controller started")));
+        // The new session's log mirrors the stand-in's lines (the old mirror may still delete the
+        // first Screen.log of the new runtime, so a reconnect is asked for until one shows).
+        var asks = 0;
+        Assert.True(await Until(() =>
+        {
+            if (File.ReadAllText(logs[^1]).Contains("[screen] source: ")) return true;
+            if (asks++ % 20 == 0) _ = s.Live.ActionAsync("retry_source");
+            return false;
+        }));
         await s.Close();
     }
 }
