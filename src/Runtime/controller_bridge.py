@@ -22,8 +22,6 @@ def config_path(argv):
     for i, arg in enumerate(argv):
         if arg == "--config" and i + 1 < len(argv):
             return argv[i + 1]
-        if arg.startswith("--config="):
-            return arg.split("=", 1)[1]
     return None
 
 

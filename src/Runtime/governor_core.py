@@ -12,8 +12,8 @@ DEFAULTS = {"enabled": False, "display_hz": 60, "reserve": 0.25, "multiplier": 2
 
 
 class Governor:
-    def __init__(self, path=None):
-        self.path = path if path is not None else os.environ.get("LIVEFLOW_GOVERNOR_FILE", "")
+    def __init__(self):
+        self.path = os.environ.get("LIVEFLOW_GOVERNOR_FILE", "")
         self._stamp = None
         self.settings = dict(DEFAULTS)
 
