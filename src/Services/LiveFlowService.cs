@@ -34,9 +34,9 @@ public sealed class LiveFlowService : IDisposable
     {
         get
         {
-            // WorkingSet64 can throw once the process exits between the check and the read, hence
-            // 0.
-            try { return IsRunning && _process != null ? _process.WorkingSet64 / 1048576 : 0; }
+            // Refresh drops the figures the Process caches, so each read is current. WorkingSet64
+            // can throw once the process exits between the check and the read, hence 0.
+            try { _process?.Refresh(); return IsRunning && _process != null ? _process.WorkingSet64 / 1048576 : 0; }
             catch { return 0; }
         }
     }
@@ -258,9 +258,9 @@ public sealed class LiveFlowService : IDisposable
     {
         try
         {
-            // ReadLineAsync returns null at end of stream; that, not HasExited, is the usual exit,
-            // so output buffered before exit is still read.
-            while (!p.HasExited)
+            // ReadLineAsync returns null at end of stream; that, not HasExited, ends the loop, so
+            // output buffered before exit is still read.
+            while (true)
             {
                 var line = await p.StandardOutput.ReadLineAsync();
                 if (line is null) break;
@@ -290,7 +290,9 @@ public sealed class LiveFlowService : IDisposable
     {
         try
         {
-            while (!p.HasExited)
+            // Like stdout, read to the end of the stream, so lines written just before a crash
+            // are still logged.
+            while (true)
             {
                 var line = await p.StandardError.ReadLineAsync();
                 if (line is null) break;
@@ -412,9 +414,8 @@ public sealed class LiveFlowService : IDisposable
     {
         var logsDir = ConfigService.LogsFolder;
         ConfigService.MigrateLogs();
-        // DateTime.Now is read twice; across midnight the date and time parts can come from
-        // different days.
-        var debugLog = Path.Combine(logsDir, $"{DateTime.Now:yyyy-MM-dd}_debug_{DateTime.Now:HH-mm-ss}.log");
+        // DateTime.Now is read once, so the date and time parts come from the same moment.
+        var debugLog = Path.Combine(logsDir, $"{DateTime.Now:yyyy-MM-dd'_debug_'HH-mm-ss}.log");
         try
         {
             Directory.CreateDirectory(logsDir);

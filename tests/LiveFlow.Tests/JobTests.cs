@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -45,6 +46,11 @@ public class JobTests
         await s.Live.SetAsync("window", "0:gone");
         Assert.True(await Until(() => s.C<TextBlock>("ErrorText").IsVisible));
         Assert.Equal("Window not found: 0:gone", s.Text("ErrorText"));
+        // The controller's memory is read anew: a setting that holds 32 MB shows up in it.
+        int ControllerMb() => int.Parse(Regex.Match(s.Text("RuntimeStatusText"), @"Controller (\d+) MB").Groups[1].Value);
+        var before = ControllerMb();
+        await s.Live.SetAsync("_padding", new string('x', 32 << 20));
+        Assert.True(await Until(() => ControllerMb() > before + 24), $"Controller {ControllerMb()} MB, was {before} MB");
         await s.Close();
     }
 
@@ -236,6 +242,21 @@ public class JobTests
         s.C<Slider>("GlassSlider").Value = 80;
         await s.Close();
         Assert.Contains("\"GlassPercent\": 80", File.ReadAllText(Path.Combine(ConfigService.Folder, "manager.json")));
+    }
+
+    [Fact]
+    public void Job16_closing_ends_the_hotkey_polling_quietly()
+    {
+        // Closing disposes the global hotkeys wherever their polling thread is; a throw there
+        // would end the process.
+        for (var i = 0; i < 100; i++)
+        {
+            var keys = new GlobalHotkeyService();
+            keys.Start();
+            Thread.Sleep(i % 20);
+            keys.Dispose();
+        }
+        Thread.Sleep(100);
     }
 
     [AvaloniaFact]

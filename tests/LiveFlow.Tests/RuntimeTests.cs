@@ -54,6 +54,41 @@ public class RuntimeTests
     }
 
     [Fact]
+    public async Task The_last_lines_of_an_exiting_controller_are_logged()
+    {
+        // A runtime whose controller reports a state, then an error on each stream, and exits.
+        PlaceRuntime();
+        var files = Path.Combine(Path.GetTempPath(), "liveflow-exiting-runtime");
+        if (Directory.Exists(files)) Directory.Delete(files, true);
+        Directory.CreateDirectory(files);
+        foreach (var file in Directory.GetFiles(FilesFolder, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(files, Path.GetRelativePath(FilesFolder, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+        File.WriteAllText(Path.Combine(files, "native", "screen", "controller.py"), """
+            import json, os, sys
+            sys.stdout.write(json.dumps({"state": {}}) + "\n" + json.dumps({"error": "engine failed"}) + "\n" + json.dumps({"exited": 3}) + "\n")
+            sys.stderr.write("Traceback (most recent call last):\nRuntimeError: engine failed\n")
+            sys.stderr.flush()
+            os._exit(3)
+            """);
+        RuntimeDetector.SetOverride(files);
+        try
+        {
+            using var live = new LiveFlowService();
+            var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            live.Log += log.Enqueue;
+            await live.StartAsync(new LiveFlowConfig());
+            Assert.True(await Until(() => log.Contains("exited: 3") && log.Contains("ERR: RuntimeError: engine failed"), 3000),
+                string.Join("\n", log));
+            Assert.Contains("ERROR: engine failed", log);
+        }
+        finally { RuntimeDetector.SetOverride(null); Directory.Delete(files, true); }
+    }
+
+    [Fact]
     public async Task Headroom_off_reaches_the_governor_report()
     {
         PlaceRuntime();
