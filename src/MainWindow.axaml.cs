@@ -781,8 +781,9 @@ public partial class MainWindow : Window
         while (w != IntPtr.Zero && guard++ < 64)
         {
             GetWindowThreadProcessId(w, out uint pid);
-            // The first window above that belongs to another process counts as foreign.
-            if ((int)pid != Environment.ProcessId) { return true; }
+            // The first visible window above that belongs to another process counts as foreign;
+            // hidden ones cover nothing.
+            if ((int)pid != Environment.ProcessId && IsWindowVisible(w)) { return true; }
             w = GetWindow(w, 3u);
         }
         return false;

@@ -215,6 +215,9 @@ namespace LiveFlow
                     // Release the busy flag even after an exception, or every later call would
                     // return without doing anything.
                     Interlocked.Exchange(ref _cadenceBusy, 0);
+                    // A source set after the loop's last check, while the flag was still held,
+                    // found the worker busy; it is applied now.
+                    if (_cadenceHasSource) UpdateOverlayCadence(_cadenceSource);
                 }
             });
         }
