@@ -17,7 +17,7 @@ public partial class MainWindow : Window
     private const int MfgSettleMs = 4000;
     private const int DlssToggleCooldownMs = 1500;
     // The Peace profile's local tone.
-    private const double HudOpacity = 0.95;
+    private const double PeaceLocalTone = 0.95;
     // Multiplier box labels: index = factor − 2.
     private static readonly string[] FlowMultipliers = { "×2", "×3", "×4", "×5", "×6" };
 

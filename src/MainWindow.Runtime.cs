@@ -330,7 +330,7 @@ namespace LiveFlow
             GpuInfo.Detect();
             // A Radeon engine can only be used when its executable is in the files folder.
             bool radeonBuilt = System.IO.File.Exists(System.IO.Path.Combine(_cfg.ModFilesPath ?? "", "native", "radeon", "liveflow_radeon.exe"));
-            bool writeAmd = GpuInfo.Known && !GpuInfo.HasNvidia;          // AMD machine -> AMD
+            bool amdMachine = GpuInfo.Known && !GpuInfo.HasNvidia;        // AMD machine -> AMD
             // On an NVIDIA machine a saved ForceAmdEngine is cleared and saved, so it does not
             // survive to the next start.
             if (GpuInfo.Known && GpuInfo.HasNvidia && _cfg.ForceAmdEngine)
@@ -341,7 +341,7 @@ namespace LiveFlow
             }
             bool forceAmd = _cfg.ForceAmdEngine && radeonBuilt;
             // No NVIDIA card and no Radeon engine: stop any running engine and do not start.
-            if (writeAmd && !radeonBuilt && !_cfg.ForceAmdEngine)
+            if (amdMachine && !radeonBuilt && !_cfg.ForceAmdEngine)
             {
                 if (_live.IsRunning)
                     await _live.StopAsync();
@@ -350,7 +350,7 @@ namespace LiveFlow
                 AppendStatus("No NVIDIA card found (" + GpuInfo.Describe() + ") and no native\\radeon engine - the runtime was not started.");
                 return;
             }
-            bool amdMode = writeAmd || forceAmd;
+            bool amdMode = amdMachine || forceAmd;
             if (_cfg.AmdMode != amdMode)
             {
                 _cfg.AmdMode = amdMode;
@@ -590,8 +590,8 @@ namespace LiveFlow
             // The window source's Raw begins with a hex handle before ':'; when that window is in
             // front, our window is not raised.
             if (source != null && source.Kind == "window"
-                && long.TryParse(source.Raw.Split(':', 2)[0].Trim(), System.Globalization.NumberStyles.HexNumber, null, out var ourHwnd)
-                && GetForegroundWindow() == new IntPtr(ourHwnd))
+                && long.TryParse(source.Raw.Split(':', 2)[0].Trim(), System.Globalization.NumberStyles.HexNumber, null, out var sourceHwnd)
+                && GetForegroundWindow() == new IntPtr(sourceHwnd))
                 return; // the borderless game is foreground: never raise OUR window over it
             Topmost = true;
             if (!IsActive)

@@ -187,7 +187,7 @@ private async void EffectCombo_Changed(object? sender, SelectionChangedEventArgs
         {
             _cfg.Intensity = 0.98;
             _cfg.LocalStructure = 1.0;
-            _cfg.LocalTone = HudOpacity;
+            _cfg.LocalTone = PeaceLocalTone;
             _cfg.SkinStructure = -0.25;
             foreach (var key in new[] { "intensity", "local_structure", "local_tone", "skin_structure" })
                 MarkLocalWrite(key, 2200);
@@ -446,7 +446,7 @@ private async Task ApplyConfigAsync(LiveFlow.Models.LiveFlowConfig preset, strin
     var fpsLite = _cfg.FpsLite;
     var prevAutoCap = _cfg.FpsPrevAutoCap;
     var prevDlss5 = _cfg.FpsPrevDlss5;
-    var gameWas = _cfg.FlowMfg;
+    var mfgWas = _cfg.FlowMfg;
     _cfg = preset;
     _cfg.GlassPercent = glass;
     _cfg.ModFilesPath = modFilesPath;
@@ -462,7 +462,7 @@ private async Task ApplyConfigAsync(LiveFlow.Models.LiveFlowConfig preset, strin
     int capped = 0;
     // An automatic cap is set only when this preset turns Flow MFG on. It also needs auto-cap on,
     // no fixed frame limit, and FPS mode off.
-    if (_cfg.FlowMfg && !gameWas && _cfg.AutoFrameCap && _cfg.FrameLimit <= 0 && !_cfg.FpsMode)
+    if (_cfg.FlowMfg && !mfgWas && _cfg.AutoFrameCap && _cfg.FrameLimit <= 0 && !_cfg.FpsMode)
         capped = AutoStartCapNow();
     LiveFlow.Services.ConfigService.Save(_cfg);
     if (_live.IsRunning)
