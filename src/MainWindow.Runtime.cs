@@ -384,7 +384,6 @@ namespace LiveFlow
                     // reported frame limit with the Auto cap; they never change the cap.
                     foreach (var delayMs in new[] { 1500, 4500 })
                     {
-                        var capExpect = startCap;
                         _ = Task.Run(async () =>
                         {
                             try
@@ -392,7 +391,7 @@ namespace LiveFlow
                                 await Task.Delay(delayMs);
                                 var lastState = _lastState;
                                 var reported = lastState != null && lastState.TryGetValue("frame_limit", out var p) && p.ValueKind == JsonValueKind.Number && p.TryGetInt32(out var v) ? v : -1;
-                                _live.ManagerLog($"start cap check: Auto wants {capExpect}, engine reports {(reported >= 0 ? reported.ToString() : "unknown")}" + (reported == capExpect ? " - OK" : ""));
+                                _live.ManagerLog($"start cap check: Auto wants {startCap}, engine reports {(reported >= 0 ? reported.ToString() : "unknown")}" + (reported == startCap ? " - OK" : ""));
                             }
                             catch (Exception ex) { CrashLogger.Write("Start cap log", ex); }
                         });

@@ -97,7 +97,7 @@ public partial class MainWindow
             }
 
             if (iconic)
-                ShowWindow(hwnd, 9); // SW_RESTORE
+                ShowWindow(hwnd, SW_RESTORE);
             else
                 ShowWindow(hwnd, 5); // SW_SHOW
 
@@ -200,7 +200,6 @@ public partial class MainWindow
             // Last resort: a synthetic key tap unlocks SetForegroundWindow.
             if (GetForegroundWindow() != hwnd)
             {
-                // 0xE8 is the unassigned key mentioned in the comment on the line.
                 keybd_event(0xE8, 0, 0, UIntPtr.Zero);   // unassigned key down
                 keybd_event(0xE8, 0, 2, UIntPtr.Zero);   // KEYEVENTF_KEYUP
                 SetForegroundWindow(hwnd);

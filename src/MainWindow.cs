@@ -546,15 +546,13 @@ private void GameSave_Click(object? s, Avalonia.Interactivity.RoutedEventArgs e)
     // Game presets are not saved while FPS mode or FPS lite is on.
     if (_cfg.FpsMode || _cfg.FpsLite)
     {
-        var fpsNote = "Switch FPS mode off before saving a game preset.";
-        this.C<TextBlock>("RuntimeStatusText").Text = fpsNote;
+        this.C<TextBlock>("RuntimeStatusText").Text = "Switch FPS mode off before saving a game preset.";
         return;
     }
     try
     {
         LiveFlow.Services.ConfigService.SaveGame(game, _cfg);
-        var note = $"Game preset saved: LiveFlow\\configs\\games\\{game}.json";
-        AppendStatus(note);
+        AppendStatus($"Game preset saved: LiveFlow\\configs\\games\\{game}.json");
         this.C<TextBlock>("RuntimeStatusText").Text = $"Game preset saved: {game}";
         ShowToastText("GAME", game.Length > 16 ? game[..16] : game, "#60A5FA");
     }
@@ -570,8 +568,7 @@ private void GameForget_Click(object? s, Avalonia.Interactivity.RoutedEventArgs 
     var game = GameKeyOf(CurrentSourceOption());
     if (game == null) return;
     LiveFlow.Services.ConfigService.DeleteGame(game);
-    var note = $"Game preset removed: {game}";
-    this.C<TextBlock>("RuntimeStatusText").Text = note;
+    this.C<TextBlock>("RuntimeStatusText").Text = $"Game preset removed: {game}";
     UpdateGameUi();
 }
 
