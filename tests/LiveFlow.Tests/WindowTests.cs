@@ -11,8 +11,8 @@ using static LiveFlow.Tests.TestSetup;
 
 namespace LiveFlow.Tests;
 
-/// <summary>One test a job of JOBS.md, through the real window on the stand-in runtime, as a Free user.</summary>
-public class JobTests
+/// <summary>What a user does in the window, one test per task, through the real window on the stand-in runtime, as a Free user.</summary>
+public class WindowTests
 {
     private static List<string> Record(TextBlock block)
     {
@@ -22,7 +22,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public async Task Job01_start_reaches_ready_with_the_runtime_lists()
+    public async Task Start_reaches_ready_with_the_runtime_lists()
     {
         var s = await WindowSession.Open();
         Assert.True(await Until(() => s.Text("GpuText") == "Stand-in GPU 0 · stand-in runtime"));
@@ -34,7 +34,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public async Task Job02_live_state_reaches_the_window()
+    public async Task Live_state_reaches_the_window()
     {
         var s = await WindowSession.Open();
         Assert.True(await Until(() => s.Text("WorkSizeText") == "1920x1080"));
@@ -55,7 +55,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public async Task Job03_dlss_switch_is_confirmed_and_the_end_key_switches_back()
+    public async Task Dlss_switch_is_confirmed_and_the_end_key_switches_back()
     {
         var s = await WindowSession.Open();
         var status = Record(s.C<TextBlock>("RuntimeStatusText"));
@@ -71,7 +71,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public async Task Job04_and_15_low_latency_off_then_the_pilot_turns_it_back_on()
+    public async Task Low_latency_off_then_the_pilot_turns_it_back_on()
     {
         var s = await WindowSession.Open();
         s.Click("LatencyOff");
@@ -86,7 +86,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public async Task Job05_and_09_pro_toggles_stay_locked_while_free()
+    public async Task Pro_toggles_stay_locked_while_free()
     {
         var s = await WindowSession.Open();
         foreach (var name in new[] { "SrOn", "VrrOn", "MfgOn", "MfgPerformance", "FpsOn", "FpsLite", "MultiplierBox" })
@@ -103,7 +103,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public async Task Job06_headroom_off_and_auto_reach_the_status_line()
+    public async Task Headroom_off_and_auto_reach_the_status_line()
     {
         var s = await WindowSession.Open();
         Assert.True(await Until(() => s.Text("RuntimeStatusText").Contains("Competitive 25% · Target 30 fps")));
@@ -115,7 +115,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public async Task Job07_processing_sliders_reach_the_runtime()
+    public async Task Processing_sliders_reach_the_runtime()
     {
         var s = await WindowSession.Open();
         s.C<Slider>("SharpnessSlider").Value = 0.4;
@@ -128,7 +128,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public async Task Job08_frame_limit_is_sent_in_range_and_auto_toggles()
+    public async Task Frame_limit_is_sent_in_range_and_auto_toggles()
     {
         var s = await WindowSession.Open();
         var slider = s.C<Slider>("FrameLimitSlider");
@@ -148,7 +148,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public async Task Job10_look_profile_peace_and_colour_reset()
+    public async Task Look_profile_peace_and_colour_reset()
     {
         var s = await WindowSession.Open();
         s.C<Slider>("BrightnessSlider").Value = 0.3;
@@ -165,7 +165,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public async Task Job11_source_pick_and_reconnect()
+    public async Task Source_pick_and_reconnect()
     {
         var s = await WindowSession.Open();
         var box = s.C<ComboBox>("SourceBox");
@@ -182,7 +182,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public async Task Job12_settings_motion_glass_fps_overlay_and_restart()
+    public async Task Settings_motion_glass_fps_overlay_and_restart()
     {
         var s = await WindowSession.Open();
         s.C<ComboBox>("MotionBox").SelectedIndex = 1;
@@ -202,7 +202,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public async Task Job13_presets_card_is_locked_while_free()
+    public async Task Presets_card_is_locked_while_free()
     {
         var s = await WindowSession.Open();
         Assert.False(s.C<Border>("PresetsCard").IsEnabled);
@@ -211,7 +211,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public async Task Job14_activation_shows_the_refusal_and_stays_free()
+    public async Task Activation_shows_the_refusal_and_stays_free()
     {
         using var server = await LicenceTests.StartServer();
         try
@@ -231,7 +231,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public async Task Job16_delete_key_compacts_and_closing_saves_and_stops()
+    public async Task Delete_key_compacts_and_closing_saves_and_stops()
     {
         var s = await WindowSession.Open();
         var height = s.W.Height;
@@ -245,7 +245,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job16_closing_ends_the_hotkey_polling_quietly()
+    public void Closing_ends_the_hotkey_polling_quietly()
     {
         // Closing disposes the global hotkeys wherever their polling thread is; a throw there
         // would end the process.
@@ -260,7 +260,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public async Task Job17_a_silent_runtime_after_a_switch_is_restarted_and_logs_are_kept()
+    public async Task A_silent_runtime_after_a_switch_is_restarted_and_logs_are_kept()
     {
         var s = await WindowSession.Open();
         s.Click("DlssOff");
